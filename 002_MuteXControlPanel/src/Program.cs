@@ -164,7 +164,7 @@ namespace MuteXControlPanel
             // file or a page title, is never reached by the unknown-option check at the bottom of
             // the loop.
             string[] switches = Environment.GetCommandLineArgs();
-            foreach (string sw in switches)
+            foreach (string sw in System.Linq.Enumerable.Skip(switches, 1))
             {
                 if (string.Equals(sw, "--license-check", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(sw, "/license-check",  StringComparison.OrdinalIgnoreCase))
@@ -307,7 +307,7 @@ namespace MuteXControlPanel
                     // code starts at 1, so the log records a failure if VerifyAllPages throws
                     // before assigning it.
                     int code = 1;
-                    try { code = ShellWindow.VerifyAllPages(selftest, say); }
+                    try { code = VerifyAllPages(selftest, say); }
                     finally
                     {
                         // Written where somebody looks once, because a run that says how it
@@ -345,7 +345,7 @@ namespace MuteXControlPanel
                         Console.WriteLine("usage: --screenshot <file.png> [-page Status] [-dark]");
                         Environment.Exit(2); return;
                     }
-                    Environment.Exit(ShellWindow.Screenshot(outPath, pageTitle, dark, Console.WriteLine)); return;
+                    Screenshot(outPath, pageTitle, dark); return;
                 }
 
                 // Proves the maximise button survives the switch between light and dark mode.
@@ -358,7 +358,7 @@ namespace MuteXControlPanel
                     var log = new System.Text.StringBuilder();
                     Action<string> say = s => { Console.WriteLine(s); log.AppendLine(s); };
                     int code = 1;
-                    try { code = ShellWindow.VerifyMaximiseSurvivesTheme(say); }
+                    try { code = VerifyMaximiseSurvivesTheme(say); }
                     finally
                     {
                         try
@@ -381,7 +381,9 @@ namespace MuteXControlPanel
                 if (sw.Length > 1 && (sw[0] == '-' || sw[0] == '/'))
                 {
                     if (!string.Equals(sw, "-selftest",  StringComparison.OrdinalIgnoreCase) &&
-                        !string.Equals(sw, "/selftest",  StringComparison.OrdinalIgnoreCase))
+                        !string.Equals(sw, "/selftest",  StringComparison.OrdinalIgnoreCase) &&
+                        !string.Equals(sw, "--classic-ui", StringComparison.OrdinalIgnoreCase) &&
+                        !string.Equals(sw, "/classic-ui",  StringComparison.OrdinalIgnoreCase))
                     {
                         AttachConsole(uint.MaxValue);
                         Console.WriteLine("Unknown option: " + sw);
@@ -507,6 +509,32 @@ namespace MuteXControlPanel
                 return;
             }
 
+            RunShell(bundle);
+        }
+
+        // Main names no WPF type, so Mono can run every switch: each statement that does
+        // lives in one of these methods.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int VerifyAllPages(bool selftest, Action<string> say)
+        {
+            return ShellWindow.VerifyAllPages(selftest, say);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void Screenshot(string outPath, string pageTitle, bool dark)
+        {
+            Environment.Exit(ShellWindow.Screenshot(outPath, pageTitle, dark, Console.WriteLine));
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int VerifyMaximiseSurvivesTheme(Action<string> say)
+        {
+            return ShellWindow.VerifyMaximiseSurvivesTheme(say);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RunShell(SeatBundle bundle)
+        {
             // The theme is taken from the preference loaded before any window was built.
             Th.SetTheme(Brand.IsDark);
             var shell = new System.Windows.Application();

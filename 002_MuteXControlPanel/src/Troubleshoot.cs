@@ -360,13 +360,4 @@ namespace MuteXControlPanel
               Actions.RunPowerShellScript("Apo-On.ps1", "-AllSlots", false); } });
     }
   }
-
-  internal sealed class UpdateResult
-  {
-    public bool Attempted;
-    public bool Installed;
-    public string CurrentVersion = "";
-    public string AvailableVersion = "";
-    public string Reason = "";
-  }
 }

@@ -35,7 +35,7 @@ namespace MuteXControlPanel
         /// </summary>
         public const int ExitRolledBack = 12;
 
-        const string ApoKey =
+        internal const string ApoKey =
             @"SOFTWARE\Classes\AudioEngine\AudioProcessingObjects\{BEF239DB-C71C-4DD7-A410-A7F710EFBEA9}";
 
         const string UninstallKey =
@@ -49,7 +49,7 @@ namespace MuteXControlPanel
         /// </summary>
         static readonly string[] ManifestNames = new string[] { "update.json", "usage.json" };
 
-        const string ApiKey = "YOUR_API_KEY";
+        internal const string ApiKey = "YOUR_API_KEY";
 
         /// <summary>
         /// Fields default to "" rather than null, so Length checks on them never throw.
@@ -331,7 +331,7 @@ namespace MuteXControlPanel
         /// Not a general parser: it finds the quoted string that follows a key
         /// and nothing else.
         /// </summary>
-        static string Field(string json, string name)
+        internal static string Field(string json, string name)
         {
             if (string.IsNullOrEmpty(json)) return "";
             // Including the quotes in the key means "url" does not match inside "rollback_url",
