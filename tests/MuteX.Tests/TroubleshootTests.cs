@@ -12,7 +12,6 @@ namespace MuteX.Tests
     /// <summary>The driver's log as the engine verdict reads it, and the findings Troubleshoot makes of a machine.</summary>
     public class TroubleshootTests : Machine
     {
-        const string Capture = @"SOFTWARE\Microsoft\Windows\CurrentVersion\MMDevices\Audio\Capture\";
         const string Clsid = "{BEF239DB-C71C-4DD7-A410-A7F710EFBEA9}";
         static readonly DateTime Now = DateTime.Now;
 
@@ -59,21 +58,6 @@ namespace MuteX.Tests
             Assert.True(p.HasInference && p.Stale);
         }
 
-        string Endpoint(string name, int rate, bool s5, bool s6, bool s7, bool sysFxOff = false)
-        {
-            string id = "{" + Guid.NewGuid() + "}";
-            Set(Capture + id, "DeviceState", 1, RegistryValueKind.DWord);
-            Set(Capture + id + @"\Properties", "{a45c254e-df1c-4efd-8020-67d146a850e0},2", name + " " + id);
-            Set(Capture + id + @"\Properties", "{1da5d803-d492-4edd-8c23-e0c0ffee7f0e},5", sysFxOff ? 1 : 0, RegistryValueKind.DWord);
-            var format = new byte[8 + 18];
-            BitConverter.GetBytes(rate).CopyTo(format, 12);
-            Set(Capture + id + @"\Properties", "{f19f064d-082c-4e27-bc73-6882a1bb8e4c},0", format, RegistryValueKind.Binary);
-            bool[] slots = { s5, s6, s7 };
-            for (int i = 0; i < 3; i++)
-                if (slots[i]) Set(Capture + id + @"\FxProperties", "{d04e05a6-594b-4fb6-a80d-01af5eed7d1d}," + (5 + i), Clsid);
-            return name + " " + id;
-        }
-
         [Fact]
         public void FindingsOnAPreparedMachine()
         {
@@ -81,8 +65,8 @@ namespace MuteX.Tests
             Write(@"C:\Program Files\MuteX\df.dll", "driver");
             Write(@"C:\Program Files\MuteX\vcruntime140.dll", "runtime");
             Set(@"SOFTWARE\Classes\CLSID\" + Clsid + @"\InprocServer32", "", dll);
-            string partly = Endpoint("Desk Mic", 44100, true, false, false);
-            string off = Endpoint("Headset", 48000, true, true, true, sysFxOff: true);
+            string partly = Microphone("Desk Mic", 44100, true, false, false);
+            string off = Microphone("Headset", 48000, true, true, true, sysFxOff: true);
             Write(EngineVerdict.LogPath, L(1, "stream - STAND ASIDE SampleRate rate=44100"), L(0.5, "stream - STAND ASIDE Breaker"),
                 L(0.2, "pump - PUMP avg_ms=9.5 budget_ms=10.0 under=21 over=0"));
 

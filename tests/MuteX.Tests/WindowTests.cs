@@ -11,8 +11,6 @@ namespace MuteX.Tests
     /// <summary>The windows, under Xvfb: the start as a process, and the rest behind the licence check.</summary>
     public class WindowTests : Machine
     {
-        const string Capture = @"SOFTWARE\Microsoft\Windows\CurrentVersion\MMDevices\Audio\Capture\";
-
         public WindowTests() { LicenseApi.BaseUrl = "http://127.0.0.1:1/api/"; }
 
         /// <summary>Runs xdotool; Mono names each control's X window after its text.</summary>
@@ -105,16 +103,14 @@ namespace MuteX.Tests
         [Fact]
         public void MainFormShowsEachPage()
         {
-            string id = "{" + Guid.NewGuid() + "}";
-            Set(Capture + id, "DeviceState", 1, Microsoft.Win32.RegistryValueKind.DWord);
-            Set(Capture + id + @"\Properties", "{a45c254e-df1c-4efd-8020-67d146a850e0},2", "Test Headset " + id);
+            string mic = Microphone("Test Headset", 48000, false, false, false);
 
             using (var f = new MainForm("seat-7", Licensing.LoadBundle()))
             {
                 f.Show();
                 Application.DoEvents();
                 Assert.StartsWith("Not installed", Find<Label>(f, "lblDriver").Text);
-                Assert.Contains("Test Headset " + id + " — connected, not set up for noise cancellation", Find<Label>(f, "lblMics").Text);
+                Assert.Contains(mic + " — connected, not set up for noise cancellation, 48000 Hz.", Find<Label>(f, "lblMics").Text);
                 Assert.Equal("seat-7", Find<Label>(f, "lblSeat").Text);
 
                 var tabs = Find<TabControl>(f, "tabs");
@@ -122,7 +118,7 @@ namespace MuteX.Tests
                 var titles = Find<FlowLayoutPanel>(f, "pnlFindings").Controls.Cast<Control>()
                     .Select(row => row.Controls[0].Text).ToList();
                 Assert.Contains("[FAIL]  Noise cancellation is NOT installed", titles);
-                Assert.Contains("[FAIL]  \"Test Headset " + id + "\" is not set up for noise cancellation", titles);
+                Assert.Contains("[FAIL]  \"" + mic + "\" is not set up for noise cancellation", titles);
                 Assert.Equal("Install now", Find<Button>(f, "btnFix0").Text);
 
                 tabs.SelectedIndex = 2;
