@@ -118,7 +118,7 @@ namespace MuteXSetup
 
             // Must be set before any control is constructed, because Sc() and Place()
             // both read it every time this constructor builds layout.
-            try { _s = ForcedScale > 0 ? ForcedScale : (DeviceDpi / 96f); } catch { _s = 1f; }
+            try { _s = ForcedScale > 0 ? ForcedScale : (Dpi() / 96f); } catch { _s = 1f; }
             // A scale under 100% is raised to 100%, so the layout never shrinks below its authored
             // size.
             if (_s < 1f) _s = 1f;
@@ -217,6 +217,10 @@ namespace MuteXSetup
 
             Render();
         }
+
+        // Mono's WinForms has no DeviceDpi, and a method naming it cannot run there at all.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int Dpi() { return DeviceDpi; }
 
         // Right-aligns the three buttons in the footer and centres them vertically.
         private void LayoutFooterButtons()
