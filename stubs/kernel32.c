@@ -62,6 +62,7 @@ ssize_t readlink(const char *p, char *out, size_t n)
 }
 int open(const char *p, int flags, ...)
 {
-    char b[PATH_MAX]; va_list ap; va_start(ap, flags); mode_t m = va_arg(ap, mode_t); va_end(ap);
+    char b[PATH_MAX]; mode_t m = 0;
+    if (flags & (O_CREAT | O_TMPFILE)) { va_list ap; va_start(ap, flags); m = va_arg(ap, mode_t); va_end(ap); }
     NEXT(int, open, const char *, int, mode_t); return real(drive(p, b), flags, m);
 }

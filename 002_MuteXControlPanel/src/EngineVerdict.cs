@@ -67,7 +67,7 @@ namespace MuteXControlPanel
                     while ((line = rd.ReadLine()) != null)
                     {
                         DateTime when;
-                        if (!Updater.TryParseLogTime(line, out when) || when < since || when > now) continue;
+                        if (!Updater.TryParseLogTime(line, out when) || when < since) continue;
                         v.Take(line, when);
                     }
                 }
