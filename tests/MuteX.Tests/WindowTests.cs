@@ -35,18 +35,11 @@ namespace MuteX.Tests
             throw new Exception("no window named " + name);
         }
 
-        Process StartPanel(string server, string args)
-        {
-            string o;
-            Run(server, out o, "--verify-entry");   // lays out app/ with the config
-            return Start("mono", "\"" + System.IO.Path.Combine(Dir, "app", "MuteXControlPanel.exe") + "\" " + args);
-        }
-
         [Fact]
         public void TheStartAsksForAKeyAndClosingItEndsTheProgram()
         {
             using (var server = new StandInServer())
-            using (Process p = StartPanel(server.Url, ""))
+            using (Process p = StartPanel(server.Url))
             {
                 WaitFor("Licence Key");
                 WaitFor("^Activate$");
