@@ -17,34 +17,8 @@ namespace MuteX.Tests
     {
         const string ClassKey = @"SOFTWARE\Classes\CLSID\{BEF239DB-C71C-4DD7-A410-A7F710EFBEA9}";
         const string Capture = @"SOFTWARE\Microsoft\Windows\CurrentVersion\MMDevices\Audio\Capture\";
-        static readonly string Setup = Exe.Replace("002_MuteXControlPanel", "001_MuteXSetup").Replace("MuteXControlPanel.exe", "MuteX-Setup.exe");
 
-        public SetupTests()
-        {
-            // What an install and an uninstall touch: the driver's keys, the microphones, the entries.
-            Track(ClassKey);
-            Track(@"SOFTWARE\Classes\AudioEngine\AudioProcessingObjects\{BEF239DB-C71C-4DD7-A410-A7F710EFBEA9}");
-            Track(Product.RegKey);
-            Track(Product.OtherRegKey);
-            Track(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
-            using (RegistryKey cap = Registry.LocalMachine.OpenSubKey(Capture))
-                foreach (string id in cap == null ? new string[0] : cap.GetSubKeyNames())
-                {
-                    Track(Capture + id);
-                    Track(Capture + id + @"\Properties");
-                    Track(Capture + id + @"\FxProperties");
-                }
-        }
-
-        int RunSetup(out string output, params string[] args)
-        {
-            using (var p = Start("mono", string.Join(" ", new[] { Setup }.Concat(args).Select(a => "\"" + a + "\""))))
-            {
-                output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000));
-                return p.ExitCode;
-            }
-        }
+        public SetupTests() { TrackInstall(); }
 
         static object RegValue(string key, string name)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using Microsoft.Win32;
 using Xunit;
 
 namespace MuteX.Tests
@@ -9,9 +8,6 @@ namespace MuteX.Tests
     /// <summary>Each switch of MuteXControlPanel.exe, run as a process from a folder standing for C:.</summary>
     public class SwitchTests : Machine
     {
-        const string ApoKey = @"SOFTWARE\Classes\AudioEngine\AudioProcessingObjects\{BEF239DB-C71C-4DD7-A410-A7F710EFBEA9}";
-        const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\MuteX";
-
         [Fact]
         public void HelpListsTheSwitches()
         {
@@ -132,45 +128,58 @@ namespace MuteX.Tests
         [Fact]
         public void CheckUpdateAgainstTheUpdateServer()
         {
+            TrackInstall();
             string o, files = Path.Combine(Dir, "updates");
             Directory.CreateDirectory(files);
-            string installer = Path.Combine(files, "MuteX-Setup.exe");
-            File.WriteAllText(installer, "the next installer");
-            Set(UninstallKey, "DisplayVersion", "1.9.0");
-
             Assert.Equal(0, Run(out o, "--check-update"));
             Assert.Contains("result          : no update channel reachable -- nothing to do", o);
 
+            Assert.Equal(0, RunSetup(out o, "/quiet", "/norestart"));
             using (var pki = new Certificates())
             {
                 string[] cert = pki.TrustedServer();
+                pki.IssuedAuthority();
+                // One build, signed by the publisher, stands for 1.1.0 and for the 1.0.0 to roll back to;
+                // the driver's file is signed by the same certificate, as its package would be.
+                string installer = Path.Combine(files, "MuteX-Setup.exe"), other = Path.Combine(files, "Other-Setup.exe");
+                File.Copy(Setup, installer);
+                pki.Sign(installer, "Cyvotra Communications Limited");
+                File.Copy(installer, Path.Combine(Dir, "MuteX", "df.dll"));
+                File.Copy(Setup, other);
+                pki.Sign(other, "Other Organisation Limited");
                 using (var server = new StandInServer(files, cert[0], cert[1]))
                 {
-                    Func<string, string, string, string> manifest = (version, url, sha) =>
-                    {
+                    string here = server.Url + "MuteX-Setup.exe";
+                    Action<string, string, string> manifest = (version, url, sha) =>
                         File.WriteAllText(Path.Combine(files, "update.json"),
-                            "{ \"version\": \"" + version + "\", \"url\": \"" + url + "\", \"sha256\": \"" + sha + "\" }");
-                        return server.Url + "MuteX-Setup.exe";
-                    };
-                    string here = manifest("1.9", "", "");
+                            "{ \"version\": \"" + version + "\", \"url\": \"" + url + "\", \"sha256\": \"" + sha + "\", " +
+                            "\"rollback_version\": \"1.0.0\", \"rollback_url\": \"" + here + "\", \"rollback_sha256\": \"" + Sha(installer) + "\" }");
+                    manifest("1.1", "", "");
                     Assert.Equal(0, Run(server.Url, out o, "--check-update"));
                     Assert.Contains("manifest        : incomplete", o);
 
-                    manifest("1.10.0", "https://elsewhere.example/MuteX-Setup.exe", Sha(installer));
+                    manifest("1.1.0", "https://elsewhere.example/MuteX-Setup.exe", Sha(installer));
                     Assert.Equal(0, Run(server.Url, out o, "--check-update"));
                     Assert.Contains("REFUSED -- the download url is on a different host", o);
 
-                    manifest("1.9", here, Sha(installer));
+                    manifest("1.0", here, Sha(installer));
                     Assert.Equal(0, Run(server.Url, out o, "--check-update"));
                     Assert.Contains("result          : already up to date", o);
 
-                    // 1.10 is newer than 1.9: parts compare as numbers.
-                    manifest("1.10.0", here, Sha(installer));
+                    // Windows trusts the other organisation's signature; the publisher rule refuses it.
+                    manifest("1.1.0", server.Url + "Other-Setup.exe", Sha(other));
                     Assert.Equal(3, Run(server.Url, out o, "--check-update"));
-                    Assert.Contains("sha256          : matches the manifest", o);
-                    Assert.Contains("REFUSED -- Windows does not trust this file's signature", o);
+                    Assert.Contains("signature       : valid according to Windows", o);
+                    Assert.Contains("offered   unvouched  O=Other Organisation Limited", o);
 
-                    Set(ApoKey, "UpdatePinned", 1, RegistryValueKind.DWord);
+                    manifest("1.1.0", here, Sha(installer));
+                    Assert.Equal(10, Run(server.Url, out o, "--check-update"));
+                    Assert.Contains("publisher       : same certificate as the installed product", o);
+                    Assert.Contains("result          : updated to 1.1.0", o);
+
+                    Write(@"C:\ProgramData\MuteX\MuteX.log", DateTime.Now.AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss.fff") + " [pid 9] df.dll LOAD FAILED, GetLastError=126");
+                    Assert.Equal(12, Run(server.Url, out o, "--check-update"));
+                    Assert.Contains("result          : rolled back to 1.0.0 and pinned", o);
                     Assert.Equal(11, Run(server.Url, out o, "--check-update"));
                     Assert.Contains("pinned          : this machine is held at its current version", o);
                 }
