@@ -16,7 +16,7 @@ namespace MuteXControlPanel
         private readonly Button _btnActivate, _btnClose;
         private bool _busy;
 
-        /// <summary>True once a key has been activated. Read by Program and by the Licence page.</summary>
+        /// <summary>True once a key has been activated. Read by Program.Main.</summary>
         public bool KeyAccepted;
 
         /// <param name="licenceTabFirst">A usable seat file exists: a seat sign-in is offered instead of a key.</param>

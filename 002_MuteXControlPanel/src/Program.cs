@@ -377,7 +377,8 @@ namespace MuteXControlPanel
                 { AttachConsole(uint.MaxValue); Environment.Exit(VerifyEntry(Console.WriteLine)); return; }
 
                 // Anything else that READS as an option fails here, and says so and
-                // exits. `-selftest` is consumed by --verify-ui's own loop and is not an error.
+                // exits. `-selftest` is consumed by --verify-ui's own loop and `--classic-ui` is read
+                // after this loop; neither is an error.
                 if (sw.Length > 1 && (sw[0] == '-' || sw[0] == '/'))
                 {
                     if (!string.Equals(sw, "-selftest",  StringComparison.OrdinalIgnoreCase) &&

@@ -16,11 +16,11 @@ namespace MuteXControlPanel
     /// <summary>The control panel's main window: Status, Troubleshoot and Licence, built in code.</summary>
     internal sealed class ShellWindow : Window
     {
-        static readonly string[] Titles = { "Status", "Troubleshoot", "Licence" };
+        private static readonly string[] Titles = { "Status", "Troubleshoot", "Licence" };
 
         // The controls each page must hold, by Name. --verify-ui looks for each in its page's
         // logical tree, so one that is built but never put on the page is caught.
-        static readonly string[][] Required =
+        private static readonly string[][] Required =
         {
             new[] { "StatusDriver", "StatusMics", "StatusLicence", "StatusLicenceDetail", "StatusLicenceWarning", "StatusUpdate" },
             new[] { "TroubleshootSummary", "TroubleshootRefresh", "TroubleshootList" },
@@ -29,28 +29,41 @@ namespace MuteXControlPanel
         };
 
         // What the selftest takes off each page; the check must then miss it.
-        static readonly string[] Planted = { "StatusDriver", "TroubleshootRefresh", "LicenceEnterKey" };
+        private static readonly string[] Planted = { "StatusDriver", "TroubleshootRefresh", "LicenceEnterKey" };
 
         // Indexed by CheckLevel: Ok, Info, Warn, Fail.
-        static readonly string[] LevelBrush = { "Good", "Muted", "Warn", "Bad" };
-        static readonly string[] LevelWord = { "OK", "NOTE", "WARNING", "PROBLEM" };
+        private static readonly string[] LevelBrush = { "Good", "Muted", "Warn", "Bad" };
+        private static readonly string[] LevelWord = { "OK", "NOTE", "WARNING", "PROBLEM" };
 
         // Open shell windows, for Th.SetTheme: the verification switches have no Application to list them.
-        static readonly List<ShellWindow> Open = new List<ShellWindow>();
+        private static readonly List<ShellWindow> Open = new List<ShellWindow>();
 
-        readonly SeatBundle bundle;
-        readonly bool live;
-        readonly ControlTemplate flat = FlatTemplate();
-        readonly FrameworkElement[] pages = new FrameworkElement[3];
-        readonly Button[] nav = new Button[3];
-        readonly Border host = new Border();
-        bool busy;
-        System.Windows.Forms.Control licenceOwner;
+        private readonly SeatBundle _bundle;
+        private readonly bool _live;
+        private readonly ControlTemplate _flat = FlatTemplate();
+        private readonly FrameworkElement[] _pages = new FrameworkElement[3];
+        private readonly Button[] _nav = new Button[3];
+        private readonly Border _host = new Border();
+        private bool _busy;
+        private System.Windows.Forms.Control _licenceOwner;
 
-        TextBlock statusDriver, statusLicence, statusLicenceDetail, statusLicenceWarning, statusUpdate, checkSummary;
-        TextBlock licHeadline, licDetail, licWarning, licNote, licCompany, licExpiry, licKey;
-        StackPanel statusMics, checkList;
-        Button checkRefresh, licRemove;
+        private TextBlock _statusDriver;
+        private TextBlock _statusLicence;
+        private TextBlock _statusLicenceDetail;
+        private TextBlock _statusLicenceWarning;
+        private TextBlock _statusUpdate;
+        private TextBlock _checkSummary;
+        private TextBlock _licHeadline;
+        private TextBlock _licDetail;
+        private TextBlock _licWarning;
+        private TextBlock _licNote;
+        private TextBlock _licCompany;
+        private TextBlock _licExpiry;
+        private TextBlock _licKey;
+        private StackPanel _statusMics;
+        private StackPanel _checkList;
+        private Button _checkRefresh;
+        private Button _licRemove;
 
         /// <summary>Builds the window; the checks, update check and licence re-check start once it is loaded.</summary>
         public ShellWindow(SeatBundle bundle) : this(bundle, true) { }
@@ -59,10 +72,13 @@ namespace MuteXControlPanel
         // background, so checking a build never touches the network or the licence gate.
         ShellWindow(SeatBundle bundle, bool live)
         {
-            this.bundle = bundle ?? new SeatBundle();
-            this.live = live;
+            _bundle = bundle ?? new SeatBundle();
+            _live = live;
             Title = "MuteX Control Panel";
-            Width = 880; Height = 620; MinWidth = 640; MinHeight = 440;
+            Width = 880;
+            Height = 620;
+            MinWidth = 640;
+            MinHeight = 440;
             ResizeMode = ResizeMode.CanResize;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             FontFamily = new FontFamily("Segoe UI");
@@ -71,42 +87,43 @@ namespace MuteXControlPanel
             SetResourceReference(ForegroundProperty, "Ink");
             ApplyTheme();
 
-            pages[0] = BuildStatus();
-            pages[1] = BuildTroubleshoot();
-            pages[2] = BuildLicence();
+            _pages[0] = BuildStatus();
+            _pages[1] = BuildTroubleshoot();
+            _pages[2] = BuildLicence();
             var left = new StackPanel { Margin = new Thickness(12, 16, 0, 16) };
             for (int i = 0; i < Titles.Length; i++)
             {
                 int index = i;
-                nav[i] = MakeButton("Nav" + Titles[i], Titles[i], false, delegate { Select(index); });
-                nav[i].Width = 160;
-                nav[i].Padding = new Thickness(14, 9, 14, 9);
-                nav[i].Margin = new Thickness(0, 0, 0, 4);
-                nav[i].BorderThickness = new Thickness(0);
-                nav[i].HorizontalContentAlignment = HorizontalAlignment.Left;
-                left.Children.Add(nav[i]);
+                _nav[i] = MakeButton("Nav" + Titles[i], Titles[i], false, delegate { Select(index); });
+                _nav[i].Width = 160;
+                _nav[i].Padding = new Thickness(14, 9, 14, 9);
+                _nav[i].Margin = new Thickness(0, 0, 0, 4);
+                _nav[i].BorderThickness = new Thickness(0);
+                _nav[i].HorizontalContentAlignment = HorizontalAlignment.Left;
+                left.Children.Add(_nav[i]);
             }
             // Page titles down the left; the last child, the selected page, fills the rest.
             var root = new DockPanel();
             root.SetResourceReference(Panel.BackgroundProperty, "Page");
             DockPanel.SetDock(left, Dock.Left);
             root.Children.Add(left);
-            root.Children.Add(host);
+            root.Children.Add(_host);
             Content = root;
 
-            statusUpdate.Text = live ? "Checking for updates..." : "Not checked in this run.";
-            checkSummary.Text = live ? "Running the checks..." : "The checks have not run.";
+            _statusUpdate.Text = _live ? "Checking for updates..." : "Not checked in this run.";
+            _checkSummary.Text = _live ? "Running the checks..." : "The checks have not run.";
             ShowSnapshot(LicenseService.Evaluate());
             Select(0);
 
             lock (Open) Open.Add(this);
             SourceInitialized += delegate { ApplyTitleBar(); };
-            Loaded += delegate { if (live && licenceOwner == null) Start(); };
+            Loaded += delegate { if (_live && _licenceOwner == null) Start(); };
             Closed += delegate
             {
                 lock (Open) Open.Remove(this);
-                // Disposing the owner is what ends the licence re-check loop.
-                if (licenceOwner != null) licenceOwner.Dispose();
+                // Disposing the owner stops the licence re-check delivering to this window; the
+                // loop itself ends with the process.
+                if (_licenceOwner != null) _licenceOwner.Dispose();
             };
         }
 
@@ -114,10 +131,10 @@ namespace MuteXControlPanel
         {
             // StartBackgroundChecks marshals through a WinForms control: this hidden one is made
             // on the UI thread with its handle forced now, so its BeginInvoke lands back here.
-            licenceOwner = new System.Windows.Forms.Control();
-            licenceOwner.CreateControl();
-            GC.KeepAlive(licenceOwner.Handle);
-            LicenseService.StartBackgroundChecks(licenceOwner, ShowSnapshot);
+            _licenceOwner = new System.Windows.Forms.Control();
+            _licenceOwner.CreateControl();
+            GC.KeepAlive(_licenceOwner.Handle);
+            LicenseService.StartBackgroundChecks(_licenceOwner, ShowSnapshot);
             RunChecks(null);
 
             // Off the UI thread: the update channel can take many seconds to answer or time out.
@@ -130,7 +147,7 @@ namespace MuteXControlPanel
                 string text = newer ? "MuteX " + available + " is available. This computer has " + have + "."
                     : string.IsNullOrEmpty(available) ? "The update channel could not be reached just now. Installed: " + have + "."
                     : "Up to date (version " + have + ").";
-                Dispatcher.BeginInvoke(new Action(delegate { statusUpdate.Text = text; Paint(statusUpdate, newer ? "Warn" : "Ink"); }));
+                Dispatcher.BeginInvoke(new Action(delegate { _statusUpdate.Text = text; Paint(_statusUpdate, newer ? "Warn" : "Ink"); }));
             });
         }
 
@@ -206,7 +223,7 @@ namespace MuteXControlPanel
         {
             var b = new Button
             {
-                Content = label, Template = flat, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 10, 8, 0),
+                Content = label, Template = _flat, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 10, 8, 0),
                 BorderThickness = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Left,
                 FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal,
             };
@@ -261,44 +278,44 @@ namespace MuteXControlPanel
 
         void Select(int index)
         {
-            host.Child = pages[index];
-            for (int i = 0; i < nav.Length; i++)
+            _host.Child = _pages[index];
+            for (int i = 0; i < _nav.Length; i++)
             {
-                nav[i].SetResourceReference(BackgroundProperty, i == index ? "Accent" : "Page");
-                nav[i].SetResourceReference(ForegroundProperty, i == index ? "OnAccent" : "Ink");
+                _nav[i].SetResourceReference(BackgroundProperty, i == index ? "Accent" : "Page");
+                _nav[i].SetResourceReference(ForegroundProperty, i == index ? "OnAccent" : "Ink");
             }
             // The registry reads are quick, so Status is current whenever it is opened.
             string path;
-            if (index == 0 && !busy) ShowMachine(Status.ApoComInstalled(out path), path, DeviceRecord.ReadAll());
+            if (index == 0 && !_busy) ShowMachine(Status.ApoComInstalled(out path), path, DeviceRecord.ReadAll());
         }
 
         // ---- Status
 
         FrameworkElement BuildStatus()
         {
-            statusDriver = T("StatusDriver");
-            statusMics = new StackPanel { Name = "StatusMics" };
-            statusLicence = T("StatusLicence", bold: true);
-            statusLicenceDetail = T("StatusLicenceDetail", "Muted");
-            statusLicenceWarning = T("StatusLicenceWarning", "Bad", bold: true);
-            statusUpdate = T("StatusUpdate");
-            return Page(0, Card("Noise cancellation", statusDriver), Card("Microphones", statusMics),
-                Card("Licence", statusLicence, statusLicenceDetail, statusLicenceWarning), Card("Updates", statusUpdate));
+            _statusDriver = T("StatusDriver");
+            _statusMics = new StackPanel { Name = "StatusMics" };
+            _statusLicence = T("StatusLicence", bold: true);
+            _statusLicenceDetail = T("StatusLicenceDetail", "Muted");
+            _statusLicenceWarning = T("StatusLicenceWarning", "Bad", bold: true);
+            _statusUpdate = T("StatusUpdate");
+            return Page(0, Card("Noise cancellation", _statusDriver), Card("Microphones", _statusMics),
+                Card("Licence", _statusLicence, _statusLicenceDetail, _statusLicenceWarning), Card("Updates", _statusUpdate));
         }
 
         void ShowMachine(bool installed, string path, List<DeviceRecord> devices)
         {
-            statusDriver.Text = installed ? "Installed (" + path + ")."
+            _statusDriver.Text = installed ? "Installed (" + path + ")."
                 : "Not installed. Nothing is suppressed until it is; the Troubleshoot page can install it.";
-            Paint(statusDriver, installed ? "Good" : "Bad");
-            statusMics.Children.Clear();
-            if (devices.Count == 0) statusMics.Children.Add(T(null, "Muted", text: "Windows knows of no microphone."));
+            Paint(_statusDriver, installed ? "Good" : "Bad");
+            _statusMics.Children.Clear();
+            if (devices.Count == 0) _statusMics.Children.Add(T(null, "Muted", text: "Windows knows of no microphone."));
             // Connected microphones first: Windows keeps every headset it has ever seen.
             foreach (DeviceRecord d in devices.OrderBy(x => !x.IsActive))
             {
                 string brush, words = MicState(d, out brush);
-                statusMics.Children.Add(T(null, d.IsActive ? "Ink" : "Muted", bold: d.IsActive, text: d.FriendlyName));
-                statusMics.Children.Add(T(null, brush, text: words));
+                _statusMics.Children.Add(T(null, d.IsActive ? "Ink" : "Muted", bold: d.IsActive, text: d.FriendlyName));
+                _statusMics.Children.Add(T(null, brush, text: words));
             }
         }
 
@@ -321,19 +338,19 @@ namespace MuteXControlPanel
 
         FrameworkElement BuildLicence()
         {
-            licHeadline = T("LicenceHeadline", size: 15, bold: true);
-            licDetail = T("LicenceDetail", "Muted");
-            licWarning = T("LicenceWarning", "Bad", bold: true);
-            licNote = T("LicenceServerNote", "Warn");
-            licCompany = T("LicenceCompany");
-            licExpiry = T("LicenceExpiry");
-            licKey = T("LicenceKey");
-            licRemove = MakeButton("LicenceRemove", "Remove", false, delegate { RemoveKey(); });
+            _licHeadline = T("LicenceHeadline", size: 15, bold: true);
+            _licDetail = T("LicenceDetail", "Muted");
+            _licWarning = T("LicenceWarning", "Bad", bold: true);
+            _licNote = T("LicenceServerNote", "Warn");
+            _licCompany = T("LicenceCompany");
+            _licExpiry = T("LicenceExpiry");
+            _licKey = T("LicenceKey");
+            _licRemove = MakeButton("LicenceRemove", "Remove", false, delegate { RemoveKey(); });
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
             buttons.Children.Add(MakeButton("LicenceEnterKey", "Enter a licence key", true, delegate { EnterKey(); }));
-            buttons.Children.Add(licRemove);
-            return Page(2, Card(null, licHeadline, licDetail, licWarning, licNote),
-                Card("This computer's licence", licCompany, licExpiry, licKey, buttons));
+            buttons.Children.Add(_licRemove);
+            return Page(2, Card(null, _licHeadline, _licDetail, _licWarning, _licNote),
+                Card("This computer's licence", _licCompany, _licExpiry, _licKey, buttons));
         }
 
         /// <summary>Shows a licence snapshot on the Licence and Status pages.</summary>
@@ -341,20 +358,20 @@ namespace MuteXControlPanel
         {
             LicenseDecision d = s.Decision;
             LicenseRecord r = s.Record;
-            statusLicence.Text = licHeadline.Text = d.Headline;
-            statusLicenceDetail.Text = licDetail.Text = d.Detail;
-            Paint(statusLicence, d.SuppressionAllowed ? "Good" : "Bad");
-            Paint(licHeadline, d.SuppressionAllowed ? "Good" : "Bad");
+            _statusLicence.Text = _licHeadline.Text = d.Headline;
+            _statusLicenceDetail.Text = _licDetail.Text = d.Detail;
+            Paint(_statusLicence, d.SuppressionAllowed ? "Good" : "Bad");
+            Paint(_licHeadline, d.SuppressionAllowed ? "Good" : "Bad");
             string warning = !d.ShowWarning ? "" : "Only " + d.GraceDaysLeft + " day" + (d.GraceDaysLeft == 1 ? "" : "s") +
                 " left to confirm the licence. Connect this computer to the network.";
-            Say(statusLicenceWarning, warning);
-            Say(licWarning, warning);
-            Say(licNote, (s.ServerReachable ? "" : "The licence server could not be reached; this is the last known answer. ") +
+            Say(_statusLicenceWarning, warning);
+            Say(_licWarning, warning);
+            Say(_licNote, (s.ServerReachable ? "" : "The licence server could not be reached; this is the last known answer. ") +
                 (string.IsNullOrEmpty(s.GateError) ? "" : "The licence could not be applied to the driver: " + s.GateError));
-            licCompany.Text = "Company:  " + (string.IsNullOrEmpty(r.CompanyName) ? "(not stated)" : r.CompanyName);
-            licExpiry.Text = "Expires:  " + (string.IsNullOrEmpty(r.ExpiryDate) ? "(not stated)" : r.ExpiryDate);
-            licKey.Text = "Key:  " + LicenseService.Mask(r.LicenseKey);
-            licRemove.IsEnabled = r.IsActivated;
+            _licCompany.Text = "Company:  " + (string.IsNullOrEmpty(r.CompanyName) ? "(not stated)" : r.CompanyName);
+            _licExpiry.Text = "Expires:  " + (string.IsNullOrEmpty(r.ExpiryDate) ? "(not stated)" : r.ExpiryDate);
+            _licKey.Text = "Key:  " + LicenseService.Mask(r.LicenseKey);
+            _licRemove.IsEnabled = r.IsActivated;
         }
 
         void EnterKey()
@@ -379,11 +396,11 @@ namespace MuteXControlPanel
 
         FrameworkElement BuildTroubleshoot()
         {
-            checkSummary = T("TroubleshootSummary", "Muted");
-            checkRefresh = MakeButton("TroubleshootRefresh", "Refresh", true, delegate { RunChecks(null); });
-            checkRefresh.Margin = new Thickness(0, 4, 0, 14);
-            checkList = new StackPanel { Name = "TroubleshootList" };
-            return Page(1, checkSummary, checkRefresh, checkList);
+            _checkSummary = T("TroubleshootSummary", "Muted");
+            _checkRefresh = MakeButton("TroubleshootRefresh", "Refresh", true, delegate { RunChecks(null); });
+            _checkRefresh.Margin = new Thickness(0, 4, 0, 14);
+            _checkList = new StackPanel { Name = "TroubleshootList" };
+            return Page(1, _checkSummary, _checkRefresh, _checkList);
         }
 
         // Runs a fix (when given), then every check, reading the machine once for the checks and
@@ -391,10 +408,10 @@ namespace MuteXControlPanel
         // wait for it; the results come back through the Dispatcher.
         void RunChecks(CheckResult fix, bool wait = false)
         {
-            if (busy) return;
-            busy = true;
-            checkRefresh.IsEnabled = checkList.IsEnabled = false;
-            checkSummary.Text = fix == null ? "Running the checks..." : fix.FixLabel + "...";
+            if (_busy) return;
+            _busy = true;
+            _checkRefresh.IsEnabled = _checkList.IsEnabled = false;
+            _checkSummary.Text = fix == null ? "Running the checks..." : fix.FixLabel + "...";
             WaitCallback work = delegate
             {
                 string error = "", path = "";
@@ -407,7 +424,7 @@ namespace MuteXControlPanel
                 {
                     installed = Status.ApoComInstalled(out path);
                     devices = DeviceRecord.ReadAll();
-                    results = Troubleshoot.RunAll(bundle, devices);
+                    results = Troubleshoot.RunAll(_bundle, devices);
                 }
                 catch (Exception e)
                 {
@@ -415,8 +432,8 @@ namespace MuteXControlPanel
                 }
                 Action show = delegate
                 {
-                    busy = false;
-                    checkRefresh.IsEnabled = checkList.IsEnabled = true;
+                    _busy = false;
+                    _checkRefresh.IsEnabled = _checkList.IsEnabled = true;
                     if (devices != null) ShowMachine(installed, path, devices);
                     ShowChecks(results, error);
                 };
@@ -428,10 +445,10 @@ namespace MuteXControlPanel
         void ShowChecks(List<CheckResult> results, string error)
         {
             int attention = results.Count(r => r.Level == CheckLevel.Warn || r.Level == CheckLevel.Fail);
-            checkSummary.Text = error + results.Count + " finding(s), " + (attention == 0 ? "none" : attention.ToString()) +
+            _checkSummary.Text = error + results.Count + " finding(s), " + (attention == 0 ? "none" : attention.ToString()) +
                 " needing attention. Checked at " + DateTime.Now.ToString("HH:mm") + ".";
-            Paint(checkSummary, error.Length > 0 ? "Bad" : "Muted");
-            checkList.Children.Clear();
+            Paint(_checkSummary, error.Length > 0 ? "Bad" : "Muted");
+            _checkList.Children.Clear();
             foreach (CheckResult r in results)
             {
                 var parts = new List<UIElement> { T(null, LevelBrush[(int)r.Level], 11, true, LevelWord[(int)r.Level]), T(null, "Ink", 14, true, r.Title) };
@@ -439,7 +456,7 @@ namespace MuteXControlPanel
                 CheckResult finding = r;
                 if (!string.IsNullOrEmpty(r.FixLabel) && r.Fix != null)
                     parts.Add(MakeButton(null, r.FixLabel, true, delegate { RunChecks(finding); }));
-                checkList.Children.Add(Card(null, parts.ToArray()));
+                _checkList.Children.Add(Card(null, parts.ToArray()));
             }
         }
 
@@ -495,15 +512,22 @@ namespace MuteXControlPanel
             say("");
             return WithWindow("UI PAGES FAILED   ", say, win =>
             {
-                int fails = 0;
-                for (int p = 0; p < Titles.Length; p++)
-                    // The left column must offer the page too, or nobody can reach it.
-                    foreach (string name in new[] { "Nav" + Titles[p] }.Concat(Required[p]))
-                    {
-                        bool ok = Find(name.StartsWith("Nav") ? (DependencyObject)win : win.pages[p], name) != null;
-                        if (!ok) fails++;
-                        say((ok ? "  ok    " : "  FAIL  ") + Titles[p] + " / " + name + (ok ? "" : "  -- missing"));
-                    }
+                // Says a line for each control, and returns the ones it found missing.
+                List<string> Missing()
+                {
+                    var missing = new List<string>();
+                    for (int p = 0; p < Titles.Length; p++)
+                        // The left column must offer the page too, or nobody can reach it.
+                        foreach (string name in new[] { "Nav" + Titles[p] }.Concat(Required[p]))
+                        {
+                            bool ok = Find(name.StartsWith("Nav") ? (DependencyObject)win : win._pages[p], name) != null;
+                            if (!ok) missing.Add(name);
+                            say((ok ? "  ok    " : "  FAIL  ") + Titles[p] + " / " + name + (ok ? "" : "  -- missing"));
+                        }
+                    return missing;
+                }
+
+                int fails = Missing().Count;
                 if (selftest)
                 {
                     say("");
@@ -511,14 +535,13 @@ namespace MuteXControlPanel
                     for (int p = 0; p < Titles.Length; p++)
                     {
                         // Every planted control sits in a StackPanel, so that is where it is taken from.
-                        FrameworkElement el = Find(win.pages[p], Planted[p]);
+                        FrameworkElement el = Find(win._pages[p], Planted[p]);
                         var parent = el == null ? null : LogicalTreeHelper.GetParent(el) as Panel;
                         if (parent != null) parent.Children.Remove(el);
-                        bool caught = parent != null && Find(win.pages[p], Planted[p]) == null;
-                        if (!caught) fails++;
-                        say((caught ? "  ok    " : "  FAIL  ") + Titles[p] + ": took off " + Planted[p] +
-                            (caught ? ", and the check caught it" : parent == null ? " -- it could not be taken off" : ", and the check did NOT notice"));
                     }
+                    // The same check, on the planted window: a planted control it does not report
+                    // as missing is a failure of the run.
+                    fails += Planted.Except(Missing()).Count();
                 }
                 return Verdict("UI PAGES", fails, say);
             });

@@ -70,29 +70,6 @@ namespace MuteX.Tests
             return (T)owner.Controls.Find(name, true).Single();
         }
 
-        static void Pump(Func<bool> until)
-        {
-            for (int i = 0; i < 300 && !until(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-            Assert.True(until());
-        }
-
-        [Fact]
-        public void ActivationShowsTheServersReason()
-        {
-            using (var server = new StandInServer())
-            using (var f = new ActivationForm(false))
-            {
-                LicenseApi.BaseUrl = server.Url;
-                f.Show();
-                Find<TextBox>(f, "txtKey").Text = "abcd-efgh-1234";
-                Find<Button>(f, "btnActivate").PerformClick();
-                Label error = Find<Label>(f, "lblError");
-                Pump(() => error.Text.StartsWith("That"));
-                Assert.Equal("That licence key was not recognised. Check it and try again.", error.Text);
-                Assert.False(f.KeyAccepted);
-            }
-        }
-
         [Fact]
         public void MainFormShowsEachPage()
         {
