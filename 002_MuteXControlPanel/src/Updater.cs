@@ -700,7 +700,7 @@ namespace MuteXControlPanel
                 dwUnionChoice = 1,  // WTD_CHOICE_FILE
                 pFile = IntPtr.Zero, // set below
                 dwStateAction = 0,  // WTD_STATEACTION_IGNORE
-                dwProvFlags = 0x00000010  // WTD_REVOCATION_CHECK_NONE
+                dwProvFlags = 0x00000040  // WTD_REVOCATION_CHECK_CHAIN
             };
 
             // The file-info block must stay allocated until WinVerifyTrust returns, because

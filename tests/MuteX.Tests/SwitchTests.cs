@@ -170,7 +170,11 @@ namespace MuteX.Tests
                     manifest("1.1.0", server.Url + "Other-Setup.exe", Sha(other));
                     Assert.Equal(3, Run(server.Url, out o, "--check-update"));
                     Assert.Contains("signature       : valid according to Windows", o);
-                    Assert.Contains("offered   unvouched  O=Other Organisation Limited", o);
+                    Assert.Contains("offered   CA-issued  O=Other Organisation Limited", o);
+                    // Once its certificate is revoked, Windows no longer trusts the signature.
+                    pki.Revoke("Other Organisation Limited");
+                    Assert.Equal(3, Run(server.Url, out o, "--check-update"));
+                    Assert.Contains("REFUSED -- Windows does not trust this file's signature", o);
 
                     manifest("1.1.0", here, Sha(installer));
                     Assert.Equal(10, Run(server.Url, out o, "--check-update"));
