@@ -4,8 +4,8 @@
    "wintrust.dll". The work is done by Mono's chktrust: 0 when `chktrust -q FILE` exits 0 (a valid
    signature that chains to a root in Mono's Trust store), TRUST_E_SUBJECT_NOT_TRUSTED otherwise.
    chktrust checks no revocation, so unless dwProvFlags holds WTD_REVOCATION_CHECK_NONE, Mono's
-   X509Chain then checks the signer's whole chain against the CRLs in Mono's stores, offline as
-   Windows does from its cache: a revoked certificate, or one whose CRL is missing, is refused. */
+   X509Chain then checks the signer's whole chain offline, against the CRLs in Mono's stores: a
+   revoked certificate, or one whose CRL is missing, is refused. */
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdlib.h>
