@@ -301,7 +301,7 @@ namespace MuteXControlPanel
                             selftest = true;
                     AttachConsole(uint.MaxValue);
                     // Deliberately the light theme -- this checks the build, not somebody's machine.
-                    Th.SetTheme(false);
+                    Theme.SetTheme(false);
                     var log = new System.Text.StringBuilder();
                     Action<string> say = s => { Console.WriteLine(s); log.AppendLine(s); };
                     // code starts at 1, so the log records a failure if VerifyAllPages throws
@@ -354,7 +354,7 @@ namespace MuteXControlPanel
                 {
                     AttachConsole(uint.MaxValue);
                     // Started dark, so the check runs against a window born already dark.
-                    Th.SetTheme(true);
+                    Theme.SetTheme(true);
                     var log = new System.Text.StringBuilder();
                     Action<string> say = s => { Console.WriteLine(s); log.AppendLine(s); };
                     int code = 1;
@@ -537,7 +537,7 @@ namespace MuteXControlPanel
         private static void RunShell(SeatBundle bundle)
         {
             // The theme is taken from the preference loaded before any window was built.
-            Th.SetTheme(Brand.IsDark);
+            Theme.SetTheme(Brand.IsDark);
             var shell = new System.Windows.Application();
             // OnMainWindowClose makes closing the shell window end shell.Run and the process, even
             // if other WPF windows are still open.

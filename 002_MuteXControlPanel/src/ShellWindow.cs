@@ -35,7 +35,7 @@ namespace MuteXControlPanel
         private static readonly string[] LevelBrush = { "Good", "Muted", "Warn", "Bad" };
         private static readonly string[] LevelWord = { "OK", "NOTE", "WARNING", "PROBLEM" };
 
-        // Open shell windows, for Th.SetTheme: the verification switches have no Application to list them.
+        // Open shell windows, for Theme.SetTheme: the verification switches have no Application to list them.
         private static readonly List<ShellWindow> Open = new List<ShellWindow>();
 
         private readonly SeatBundle _bundle;
@@ -151,7 +151,7 @@ namespace MuteXControlPanel
             });
         }
 
-        /// <summary>Re-colours every open shell window. Called from <see cref="Th.SetTheme"/>.</summary>
+        /// <summary>Re-colours every open shell window. Called from <see cref="Theme.SetTheme"/>.</summary>
         internal static void ApplyThemeToOpenWindows()
         {
             ShellWindow[] open;
@@ -165,13 +165,13 @@ namespace MuteXControlPanel
             // Every control takes its colours by resource key, so replacing the brushes re-colours
             // the window; a page not on screen picks them up when shown. Size, style and resize
             // mode are left alone.
-            Resources["Page"] = Brush(Th.Page);
+            Resources["Page"] = Brush(Theme.Page);
             Resources["Card"] = Brush(Brand.CardBg);
-            Resources["Line"] = Brush(Th.Line);
+            Resources["Line"] = Brush(Theme.Line);
             Resources["Ink"] = Brush(Brand.Ink);
             Resources["Muted"] = Brush(Brand.Muted);
             Resources["Bad"] = Brush(Brand.Bad);
-            Resources["Good"] = Brush(Th.Good);
+            Resources["Good"] = Brush(Theme.Good);
             Resources["Warn"] = Resources["Accent"] = Brush(Brand.Orange);
             Resources["OnAccent"] = Brushes.White;
             ApplyTitleBar();
@@ -194,7 +194,7 @@ namespace MuteXControlPanel
             try
             {
                 IntPtr h = new WindowInteropHelper(this).Handle;
-                int on = Th.Dark ? 1 : 0;
+                int on = Theme.Dark ? 1 : 0;
                 if (h != IntPtr.Zero && DwmSetWindowAttribute(h, 20, ref on, 4) != 0)
                     DwmSetWindowAttribute(h, 19, ref on, 4);
             }
@@ -557,7 +557,7 @@ namespace MuteXControlPanel
                 say("Unknown page \"" + pageTitle + "\". Known pages: " + string.Join(", ", Titles) + ".");
                 return 2;
             }
-            Th.SetTheme(dark);
+            Theme.SetTheme(dark);
             return WithWindow("screenshot failed: ", say, win =>
             {
                 win.Select(index);
@@ -604,7 +604,7 @@ namespace MuteXControlPanel
                 // null is the theme the window opened in; then light, dark, light, dark, light.
                 foreach (bool? dark in new bool?[] { null, false, true, false, true, false })
                 {
-                    if (dark.HasValue) { Th.SetTheme(dark.Value); Pump(); }
+                    if (dark.HasValue) { Theme.SetTheme(dark.Value); Pump(); }
                     // Maximisable means: the resize mode allows it, Windows shows the button
                     // (WS_MAXIMIZEBOX in GWL_STYLE), and the window really ends up maximised.
                     IntPtr h = new WindowInteropHelper(win).Handle;
@@ -617,7 +617,7 @@ namespace MuteXControlPanel
                     Pump();
                     bool ok = mode && button && state && zoomed;
                     if (!ok) fails++;
-                    say((ok ? "  ok    " : "  FAIL  ") + (Th.Dark ? "dark " : "light") + (dark.HasValue ? " after a switch" : " as opened") +
+                    say((ok ? "  ok    " : "  FAIL  ") + (Theme.Dark ? "dark " : "light") + (dark.HasValue ? " after a switch" : " as opened") +
                         string.Format(":  resize mode {0}, maximise button {1}, reads Maximized {2}, Windows maximised it {3}", win.ResizeMode, button, state, zoomed));
                 }
                 return Verdict("MAXIMISE", fails, say);

@@ -10,7 +10,7 @@ namespace MuteXControlPanel
     /// System.Drawing ones, and the WPF work is in ShellWindow, reached only from inside
     /// SetTheme's body.
     /// </remarks>
-    internal static class Th
+    internal static class Theme
     {
         /// <summary>The current choice: true for dark.</summary>
         public static bool Dark { get; private set; }
