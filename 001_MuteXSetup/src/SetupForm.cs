@@ -100,7 +100,7 @@ namespace MuteXSetup
 
         // ---- colours ---------------------------------------------------------
 
-        private static readonly Color Char   = Color.FromArgb(42, 46, 53);
+        private static readonly Color Charcoal = Color.FromArgb(42, 46, 53);
         private static readonly Color Orange = Color.FromArgb(248, 88, 24);
         private static readonly Color Ink    = Color.FromArgb(32, 36, 42);
         private static readonly Color Grey   = Color.FromArgb(107, 99, 94);
@@ -133,7 +133,7 @@ namespace MuteXSetup
 
             _header.Dock = DockStyle.Top;
             _header.Height = Sc(72);
-            _header.BackColor = Char;
+            _header.BackColor = Charcoal;
 
             _title.AutoSize = false;
             _title.Bounds = new Rectangle(Sc(24), Sc(12), Sc(560), Sc(30));
@@ -405,10 +405,9 @@ namespace MuteXSetup
             foreach (Control c in _body.Controls)
             {
                 // Only labels get the clip check. Any other control gives null and is skipped.
-                foreach (object[] t in new object[]{ new object[]{"label", c as Label} })
+                Label lb = c as Label;
+                if (lb != null && !string.IsNullOrEmpty(lb.Text))
                 {
-                    Label lb = t[1] as Label;
-                    if (lb == null || string.IsNullOrEmpty(lb.Text)) continue;
                     // The height the wrapped text needs in exactly this box.
                     Size need = TextRenderer.MeasureText(
                                     lb.Text, lb.Font, new Size(lb.Width, int.MaxValue),
@@ -423,9 +422,7 @@ namespace MuteXSetup
                 // reported at most once.
                 foreach (Control other in placed)
                 {
-                    Rectangle overlap = new Rectangle(c.Bounds.X, c.Bounds.Y,
-                                                      c.Bounds.Width, c.Bounds.Height);
-                    if (overlap.IntersectsWith(other.Bounds))
+                    if (c.Bounds.IntersectsWith(other.Bounds))
                         faults.Add(tag + " " + page + ": OVERLAP between " +
                                    Describe(other) + " and " + Describe(c));
                 }

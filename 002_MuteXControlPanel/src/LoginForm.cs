@@ -12,9 +12,9 @@ namespace MuteXControlPanel
         private Label _lblError;
         private Button _btnSignIn;
         /// <summary>
-        /// AccentBlue actually maps to the brand orange. Only the name suggests blue.
+        /// The brand orange, behind the Sign In button.
         /// </summary>
-        private static Color AccentBlue { get { return Brand.Orange; } }
+        private static Color Accent { get { return Brand.Orange; } }
         private static Color Bad { get { return Brand.Bad; } }
         private static Color TextMuted { get { return Brand.Muted; } }
         private static Color TextInk { get { return Brand.Ink; } }
@@ -103,7 +103,7 @@ namespace MuteXControlPanel
                 Width = 120,
                 Height = 34,
                 FlatStyle = FlatStyle.Flat,
-                BackColor = AccentBlue,
+                BackColor = Accent,
                 ForeColor = Color.White,
                 Font = new Font("Segoe UI Semibold", 9.5f),
                 Margin = new Padding(0, 0, 10, 0),

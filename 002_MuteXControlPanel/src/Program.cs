@@ -129,7 +129,7 @@ namespace MuteXControlPanel
                 bool ok = actual == expected;
                 if (!ok) fails++;
                 say(string.Format("  {0,-5} {1,-5} {2,-6} {3,-3} |  {4,-18}  {5,-18} {6}   {7}",
-                    keyed, seated, bundleUsable, required, expected, actual, ok ? "ok" : "FAIL", (string)row[5]));
+                    keyed, seated, bundleUsable, required, expected, actual, ok ? "ok" : "FAIL", row[5]));
             }
 
             // A comparison that cannot tell two screens apart would pass every row above.
@@ -363,9 +363,8 @@ namespace MuteXControlPanel
                     {
                         try
                         {
-                            string p = Path.Combine(Path.GetTempPath(), "mutex-verify-maximise.txt");
                             log.AppendLine("exit " + code);
-                            File.WriteAllText(p, log.ToString());
+                            File.WriteAllText(Path.Combine(Path.GetTempPath(), "mutex-verify-maximise.txt"), log.ToString());
                         }
                         catch { }
                     }
@@ -406,10 +405,10 @@ namespace MuteXControlPanel
             Brand.LoadThemePreference();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // Step 1: are we activated at all?
+            // Are we activated at all?
             LicenseSnapshot license = LicenseService.Evaluate();
 
-            // Step 2: who, if anybody, is allowed in?
+            // Who, if anybody, is allowed in?
             SeatBundle bundle = Licensing.LoadBundle();
             string activatedSeat = Licensing.ReadActivatedSeat();
 
@@ -472,11 +471,11 @@ namespace MuteXControlPanel
                 if (elevated) { return; }
             }
 
-            // Step 9a: first-time install. Skipped when not elevated.
-            string s9a;
+            // First-time install. Skipped when not elevated.
+            string apoPath;
             // The elevation check comes first, so an unelevated run never asks about an install it
             // could not perform.
-            if (Status.IsElevated() && !Status.ApoComInstalled(out s9a) &&
+            if (Status.IsElevated() && !Status.ApoComInstalled(out apoPath) &&
                 MessageBox.Show("Noise cancellation is not installed on this machine yet.\n\nInstall it now? This takes about a minute and only happens once.\nAfter this, MuteX configures itself automatically — including when you change or re-plug your headset.",
                     "MuteX — First-time setup", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             {

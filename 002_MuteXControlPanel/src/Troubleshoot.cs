@@ -215,7 +215,7 @@ namespace MuteXControlPanel
             "keep up, so it keeps standing aside. On one desk it held noise cancellation " +
             "off 91% of the time. Balanced fixes it.",
           FixLabel = "Switch to Balanced", Fix = () =>
-            RunHidden("powercfg.exe", "/setactive 381b4222-f694-41f0-9685-ff5bb260df2e") });
+            RunHidden("powercfg.exe", "/setactive " + BalancedScheme) });
 
       // Licence.
       if (bundle != null)

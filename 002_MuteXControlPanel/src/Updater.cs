@@ -842,7 +842,7 @@ namespace MuteXControlPanel
             // No answer either way: the audio component may simply not be
             // loaded anywhere. After the probation period, record the version
             // and stop watching.
-            if ((DateTime.UtcNow - probationSince).TotalDays > 14)
+            if ((DateTime.UtcNow - probationSince).TotalDays > ProbationDays)
             {
                 say("probation       : " + ProbationDays + " days with no word from the audio component either way -- clearing without a verdict");
                 // Records the unresolved version so a machine that never produced audio stays
